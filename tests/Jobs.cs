@@ -250,11 +250,11 @@ public class Jobs : IDisposable
 
     void enemyBeside(float dx)
     {
-        Vector3 h = m.hero.transform.position;
-        sendPos(h.x + dx, h.z);
-        frames(2);
-        sendPos(h.x + dx + 0.01f, h.z);
-        until(() => Math.Abs(m.enemy.transform.position.x - h.x - dx) < 0.1f);
+        Vector3 at = m.hero.transform.position + new Vector3(dx, 0, 0);
+        sendPos(at.x - 0.01f, at.z, true);
+        until(() => m.eLeft);
+        sendPos(at.x, at.z);
+        until(() => Vector3.Distance(m.enemy.transform.position, at) < 0.1f);
     }
 
     [Fact]
@@ -329,6 +329,7 @@ public class Jobs : IDisposable
         send("_3");
         Assert.Equal("_4", next('_'));
         send("#1");
+        until(() => VARS.enemyScore == 1);
         until(() => shown("PanelWin"));
         Assert.True(shown("lblLOST") && !shown("lblWON"));
         Assert.Equal("0 - 1", m.lblScores.Text);
