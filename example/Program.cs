@@ -3,6 +3,7 @@
 // commands. Arguments: the player's name (none: sign-in fails) and the match port.
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -99,7 +100,7 @@ public static class Program
         }
         else if(w[0] == "walk" || w[0] == "aim") {
             string[] xy = rest.Split(' ');
-            (w[0] == "walk" ? m.Jwalk : m.Jgun).JoystickAxis = new Vector2(float.Parse(xy[0]), float.Parse(xy[1]));
+            (w[0] == "walk" ? m.Jwalk : m.Jgun).JoystickAxis = new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
         }
         else if(w[0] == "type") {
             VARS.kbtext += rest;
