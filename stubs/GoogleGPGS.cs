@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -44,10 +43,7 @@ public class GoogleGPGSListener : MonoBehaviour
         object[] e;
         while(GoogleGPGS.Instance().events.TryPeek(out e) && (int)e[0] < Time.frameCount && GoogleGPGS.Instance().events.TryDequeue(out e)) {
             foreach(MonoBehaviour b in PlayerLoop.all<MonoBehaviour>()) {
-                MethodInfo m = b.GetType().GetMethod((string)e[1]);
-                if(m != null) {
-                    PlayerLoop.invoke(m, b, (object[])e[2]);
-                }
+                PlayerLoop.call(b, (string)e[1], (object[])e[2]);
             }
         }
     }

@@ -219,8 +219,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(string methodName)
         {
-            MethodInfo m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            Coroutine c = new Coroutine { routine = (IEnumerator)m.Invoke(this, null), name = methodName, owner = this };
+            Coroutine c = new Coroutine { routine = (IEnumerator)PlayerLoop.call(this, methodName), name = methodName, owner = this };
             PlayerLoop.coroutines.Add(c);
             PlayerLoop.resume(c);
             return c;
@@ -367,18 +366,13 @@ namespace UnityEngine
             }
             return list;
         }
-        static void call(object o, string method)
+        // Calls a script's method by name, private ones too, if it has one. As in Unity, a script's
+        // exception is logged and the frame goes on.
+        internal static object call(object o, string method, params object[] args)
         {
             MethodInfo m = o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if(m != null) {
-                invoke(m, o, null);
-            }
-        }
-        // As in Unity, a script's exception is logged and the frame goes on.
-        internal static object invoke(MethodInfo m, object o, object[] args)
-        {
             try {
-                return m.Invoke(o, args);
+                return m == null ? null : m.Invoke(o, args);
             }
             catch(TargetInvocationException e) {
                 Console.Error.WriteLine(e.InnerException);
