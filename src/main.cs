@@ -82,6 +82,7 @@ public class main : MonoBehaviour
     private mypackage mypackageGET;
     private TCPp TCPSEND;
     private TCPp TCPGET;
+    private byte[] reliableSEND;
     private Vector3 prevPos;
     public int spawnPointToIgnore = -1;
     
@@ -448,7 +449,7 @@ public class main : MonoBehaviour
         TCPp tmp = new TCPp();
         tmp.str = "$" + VARS.myPointsL.ToString();
         // The raw score goes to the opponent, who shows it next to its own.
-        GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,VARS.ser(tmp));
+        GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,reliableSEND = VARS.ser(tmp));
         lblPoints.Text = VARS.myPointsL.ToString() + " - " + VARS.enemyPoints;
     }
     IEnumerator waitForSpawnPoints()
@@ -459,7 +460,7 @@ public class main : MonoBehaviour
             int tmp = UnityEngine.Random.Range(0,10);
             TCPp tcpsend2 = new TCPp();
             tcpsend2.str = "@" + tmp.ToString();
-            GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,VARS.ser(tcpsend2));
+            GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,reliableSEND = VARS.ser(tcpsend2));
             hero.transform.position = GameObject.Find("SPAWN" + tmp.ToString()).transform.position;
             yield return new WaitForSeconds(0.2f);
         }
@@ -570,7 +571,7 @@ public class main : MonoBehaviour
                 VARS.myScore++;
                 TCPp tmp = new TCPp();
                 tmp.str = "#" + VARS.myScore.ToString();
-                GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,VARS.ser(tmp));
+                GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,reliableSEND = VARS.ser(tmp));
                 lblWON.gameObject.SetActive(true);
                 lblLOST.gameObject.SetActive(false);
                 VARS.restartInitiated = true;
@@ -631,9 +632,9 @@ public class main : MonoBehaviour
     public void OnFailedToSendReliableMessage(string roomId, string recipientParticipantId, string err)
     {
         if(GoogleGPGS.Instance().IsUserLoggedIn()) {
-            // While the user is logged in, a failed reliable send is answered by sending the shot
-            // state again.
-            sendData(true);
+            // While the user is logged in, a failed reliable send is answered by sending the same
+            // message again.
+            GoogleGPGS.Instance().SendReliableMessage(roomId,recipientParticipantId,reliableSEND);
         }
         else {
             mnu();
@@ -957,7 +958,7 @@ public class main : MonoBehaviour
         // Blank or whitespace-only text is not sent, but the keyboard closes either way.
         if(VARS.kbtext.Length > 0) {
             TCPSEND.str = "|" + VARS.kbtext;
-            GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,VARS.ser(TCPSEND));
+            GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,reliableSEND = VARS.ser(TCPSEND));
         }
         VARS.kbtext = string.Empty;
         kblbl.Text = string.Empty;
@@ -982,14 +983,14 @@ public class main : MonoBehaviour
             // therefore runs restartRound once per round.
             if(VARS.IamDead == 1) {
                 TCPSEND.str = "_" + mypackageSEND.val.ToString();
-                GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,VARS.ser(TCPSEND));
+                GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,reliableSEND = VARS.ser(TCPSEND));
             }
             else {
                 lblWON.gameObject.SetActive(false);
                 lblLOST.gameObject.SetActive(true);
                 mypackageSEND.val = 4;
                 TCPSEND.str = "_" + mypackageSEND.val.ToString();
-                GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,VARS.ser(TCPSEND));
+                GoogleGPGS.Instance().SendReliableMessage(VARS.roomId,VARS.enemyId,reliableSEND = VARS.ser(TCPSEND));
                 VARS.restartInitiated = true;
                 StartCoroutine("restartRound");
             }

@@ -60,7 +60,7 @@ public class GoogleGPGS
     internal ConcurrentQueue<object[]> events = new ConcurrentQueue<object[]>();
     Dictionary<string, long> scores = new Dictionary<string, long>();
     string user;
-    string myId = "p" + Guid.NewGuid().ToString("N").Substring(0, 8);
+    string myId;
     string room, peer;
     Stream stream;
 
@@ -95,6 +95,8 @@ public class GoogleGPGS
             send("OnFailedToStartQuickGame", "not signed in");
             return;
         }
+        // Participant ids, and so room ids, are new for each match.
+        myId = "p" + Guid.NewGuid().ToString("N").Substring(0, 8);
         new Thread(() => {
             TcpClient client = null;
             try {

@@ -328,6 +328,9 @@ public class Jobs : IDisposable
         match(true);
         send("_3");
         Assert.Equal("_4", next('_'));
+        // A failed death report is sent again as it was, and starts no second restart.
+        m.OnFailedToSendReliableMessage(VARS.roomId, VARS.enemyId, "lost");
+        Assert.Equal("_4", next('_'));
         send("#1");
         until(() => VARS.enemyScore == 1);
         until(() => shown("PanelWin"));
@@ -337,6 +340,8 @@ public class Jobs : IDisposable
         Assert.False(shown("Jwalk"));
         next('@');
         until(() => shown("Jwalk"));
+        until(() => Array.FindAll(got.ToArray(), s => s[0] == '{').Length > 20);
+        Assert.DoesNotContain(got.ToArray(), s => s[0] == '@');
         Assert.Equal(1, VARS.IamDead);
         Assert.Equal(3, VARS.bullets);
         Assert.True(m.heroSp.GetComponent<MeshRenderer>().enabled);
@@ -376,6 +381,8 @@ public class Jobs : IDisposable
         Assert.True(shown("PanelKeyboard"));
         cmd("type  hi ");
         cmd("tap send");
+        Assert.Equal("|hi", next('|'));
+        m.OnFailedToSendReliableMessage(VARS.roomId, VARS.enemyId, "lost");
         Assert.Equal("|hi", next('|'));
         Assert.False(shown("PanelKeyboard"));
         cmd("tap btnChat");
