@@ -503,13 +503,11 @@ public class main : MonoBehaviour
         // with players hidden, respawn. Life, ammo and restartInitiated are reset only after the
         // respawn.
         yield return new WaitForSeconds(3f);
-        VARS.myTpoints = 0;
         // The total is the leaderboard score loaded at match start plus this match's round wins.
         // For example, a loaded "12" plus 3 wins submits 15.
-        VARS.myTpoints = Convert.ToInt64(VARS.myPoints) + Convert.ToInt64(VARS.myScore);
+        VARS.myTpoints = Convert.ToInt64(VARS.myPoints) + VARS.myScore;
         GoogleGPGS.Instance().SubmitScore("YOUR_LEADERBOARD_ID",VARS.myTpoints);
-        VARS.enemyTpoints = 0;
-        VARS.enemyTpoints = Convert.ToInt64(VARS.enemyPoints) + Convert.ToInt64(VARS.enemyScore);
+        VARS.enemyTpoints = Convert.ToInt64(VARS.enemyPoints) + VARS.enemyScore;
         lblPoints.Text = VARS.myTpoints.ToString() + " - " + VARS.enemyTpoints.ToString();
         lblScores.Text = VARS.myScore.ToString() + " - " + VARS.enemyScore.ToString();
         Jwalk.gameObject.SetActive(false);
@@ -779,10 +777,9 @@ public class main : MonoBehaviour
     private bool checkHit()
     {
         float targetHeight = 4;
-        float highY = targetHeight;
         
-        Vector3 v1 = vy(heroBulletEffect.transform.position,highY);
-        Vector3 v2 = vy(heroBulletTrail.transform.position,highY);
+        Vector3 v1 = vy(heroBulletEffect.transform.position,targetHeight);
+        Vector3 v2 = vy(heroBulletTrail.transform.position,targetHeight);
         
         Ray ray = new Ray(v1,v2 - v1);
         RaycastHit hit;        
@@ -859,7 +856,6 @@ public class main : MonoBehaviour
         // Rotating 180 degrees about z flips the whole player. The gun moves 0.01 along local z,
         // in the opposite direction for each facing.
         hero.transform.rotation = Quaternion.Euler(0,0,left ? 180 : 0);
-        float z = VARS.getY(heroSp.transform.localPosition.z);
         heroGunSprite.transform.localPosition = new Vector3(0,0,left ? 0.01f : -0.01f);
     }
     void rotEnemy(bool left)
@@ -868,7 +864,6 @@ public class main : MonoBehaviour
             return;
         }
         enemy.transform.rotation = Quaternion.Euler(0,0,left ? 180 : 0);
-        float z = VARS.getY(enemySp.transform.localPosition.z);
         enemyGunSprite.transform.localPosition = new Vector3(0,0,left ? 0.01f : -0.01f);
     }
 	void FixedUpdate()
