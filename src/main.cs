@@ -822,7 +822,7 @@ public class main : MonoBehaviour
             
             if(VARS.IamDead == 2 || VARS.IamDead == 3) {
                 heroGunSprite.SetActive(false);
-                heroAnim.Play(VARS.IamDead.Equals(2) ? "die1" : "die2");
+                heroAnim.Play(VARS.IamDead == 2 ? "die1" : "die2");
                 StartCoroutine("playDieSound");
                 sendData(true);
             }
@@ -886,7 +886,7 @@ public class main : MonoBehaviour
             // This is the joystick angle in degrees, in -180..180. A hero facing left is rotated
             // 180 about z, so the angle is mirrored. For example, a stick at 45 degrees gives hGA
             // 135.
-            float tmp = Mathf.Atan2(Jgun.JoystickAxis.y , Jgun.JoystickAxis.x) / 3.1415927f * 180;
+            float tmp = Mathf.Atan2(Jgun.JoystickAxis.y , Jgun.JoystickAxis.x) / Mathf.PI * 180;
             hGA = hLeft ? 180 - tmp : tmp;
             heroGunSprite.transform.localRotation = Quaternion.Euler(0,0,hGA);
         }
