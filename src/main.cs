@@ -326,105 +326,105 @@ public class main : MonoBehaviour
     }
     public void OnScoreSubmitted(string leaderboardId)
     {
-        int tt=0;
+        int level=0;
         // duelingMaze_a holds the highest achievement level (0 to 9) confirmed by
         // OnAchievementUnlocked. A level that is already stored is not requested again.
         if(!PlayerPrefs.HasKey("duelingMaze_a")) {
             PlayerPrefs.SetInt("duelingMaze_a",0);
         }
         else { 
-            tt = PlayerPrefs.GetInt("duelingMaze_a");
+            level = PlayerPrefs.GetInt("duelingMaze_a");
         }
         // Only an exact total triggers a level. A total that passes a milestone without landing on
         // it unlocks nothing for that milestone.
         if(VARS.myTpoints == 5) {
-            if(tt < 1) {
+            if(level < 1) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_1");
             }
         }
         else if(VARS.myTpoints == 10) {
-            if(tt < 2) {
+            if(level < 2) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_2");
             }
         }
         else if(VARS.myTpoints == 20) {
-            if(tt < 3) {
+            if(level < 3) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_3");
             }
         }
         else if(VARS.myTpoints == 50) {
-            if(tt < 4) {
+            if(level < 4) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_4");
             }
         }
         else if(VARS.myTpoints == 100) {
-            if(tt < 5) {
+            if(level < 5) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_5");
             }
         }
         else if(VARS.myTpoints == 200) {
-            if(tt < 6) {
+            if(level < 6) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_6");
             }
         }
         else if(VARS.myTpoints == 350) {
-            if(tt < 7) {
+            if(level < 7) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_7");
             }
         }
         else if(VARS.myTpoints == 650) {
-            if(tt < 8) {
+            if(level < 8) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_8");
             }
         }
         else if(VARS.myTpoints == 1000) {
-            if(tt < 9) {
+            if(level < 9) {
                 GoogleGPGS.Instance().UnlockAchievement("YOUR_ACHIEVEMENT_ID_9");
             }
         }
     }
     public void OnAchievementUnlocked(string achievementId)
     {
-        string strr = string.Empty;
+        string title = string.Empty;
         switch(achievementId) {
             case "YOUR_ACHIEVEMENT_ID_1":
                 PlayerPrefs.SetInt("duelingMaze_a",1);
-                strr = "Noob";
+                title = "Noob";
             break;
             case "YOUR_ACHIEVEMENT_ID_2":
                 PlayerPrefs.SetInt("duelingMaze_a",2);
-                strr = "Average Duelist";
+                title = "Average Duelist";
             break;
             case "YOUR_ACHIEVEMENT_ID_3":
                 PlayerPrefs.SetInt("duelingMaze_a",3);
-                strr = "Calm Duelist";
+                title = "Calm Duelist";
             break;
             case "YOUR_ACHIEVEMENT_ID_4":
                 PlayerPrefs.SetInt("duelingMaze_a",4);
-                strr = "Violent Duelist";
+                title = "Violent Duelist";
             break;
             case "YOUR_ACHIEVEMENT_ID_5":
                 PlayerPrefs.SetInt("duelingMaze_a",5);
-                strr = "Professional Duelist";
+                title = "Professional Duelist";
             break;
             case "YOUR_ACHIEVEMENT_ID_6":
                 PlayerPrefs.SetInt("duelingMaze_a",6);
-                strr = "Crazy Duelist";
+                title = "Crazy Duelist";
             break;
             case "YOUR_ACHIEVEMENT_ID_7":
                 PlayerPrefs.SetInt("duelingMaze_a",7);
-                strr = "Master";
+                title = "Master";
             break;
             case "YOUR_ACHIEVEMENT_ID_8":
                 PlayerPrefs.SetInt("duelingMaze_a",8);
-                strr = "Grandmaster";
+                title = "Grandmaster";
             break;
             case "YOUR_ACHIEVEMENT_ID_9":
                 PlayerPrefs.SetInt("duelingMaze_a",9);
-                strr = "The Shining Beacon Of All Duelists";
+                title = "The Shining Beacon Of All Duelists";
             break;
         }
-        lblTextAch.Text = strr;
+        lblTextAch.Text = title;
         au_Ach.Play();
         PanelAch.gameObject.SetActive(true);
         StartCoroutine("ach");
@@ -729,21 +729,21 @@ public class main : MonoBehaviour
     {
         yield return new WaitForSeconds(0.2f);
         // Range(1,6) yields 1..5, one value per death sound.
-        int rr = UnityEngine.Random.Range(1,6);
-        lblTest.Text = rr.ToString();
-        if(rr == 1) {
+        int sound = UnityEngine.Random.Range(1,6);
+        lblTest.Text = sound.ToString();
+        if(sound == 1) {
             au_die1.Play();
         }
-        else if(rr == 2) {
+        else if(sound == 2) {
             au_die2.Play();
         }
-        else if(rr == 3) {
+        else if(sound == 3) {
             au_die3.Play();
         }
-        else if(rr == 4) {
+        else if(sound == 4) {
             au_die4.Play();
         }
-        else if(rr == 5) {
+        else if(sound == 5) {
             au_die5.Play();
         }
         yield return null;
