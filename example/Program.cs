@@ -1,4 +1,4 @@
-// The start: does the engine's part for main.cs. It sets up in code the objects that main's fields
+// Does the engine's part for main.cs: it sets up in code the objects that main's fields
 // and lookups name, adds main, runs the player loop in real time and feeds it the player's typed
 // commands. Arguments: the player's name (none: sign-in fails) and the match port.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine members that main.cs, the plug-in stand-ins and the start call, with
+// Stand-in for the UnityEngine members that main.cs, the plug-in stand-ins and example/ call, with
 // the player loop that runs them. It is not the engine: nothing is drawn or heard, and bodies do not
 // collide with each other.
 using System;

@@ -1,5 +1,5 @@
-// One test a job, through main as the start sets it up; the test stands at the opponent's end of
-// the loopback connection.
+// Each test runs main as example/Program.cs sets it up, and stands at the opponent's end of the
+// loopback connection.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
